@@ -41,7 +41,10 @@ public partial class MainWindow : Window
     private static readonly Brush RedBrush = new SolidColorBrush(Color.FromRgb(180, 35, 24));
 
     private readonly ClientStorage _storage = new();
-    private readonly SeldeLinApi _api = new("https://print-cloud.example/");
+    /// <summary>
+    /// SELDELIN_CLOUD_URL points the client at another cloud, such as the stand-in under stubs/.
+    /// </summary>
+    private readonly SeldeLinApi _api = new(Environment.GetEnvironmentVariable("SELDELIN_CLOUD_URL") ?? "https://print-cloud.example/");
     private readonly WindowsPrinterManager _printers = new();
     /// <summary>
     /// Each tick attempts a refresh, but PeriodicRefreshAsync skips it while busy, closing or
@@ -783,6 +786,38 @@ public partial class MainWindow : Window
     {
         if (!_closing && _serverId.Length > 0 && _password.Length > 0 && !_busy)
             await RefreshPrintersAsync();
+    }
+
+    /// <summary>
+    /// Repeats ConnectAsync's cloud calls without the login: a heartbeat, a new device registration
+    /// and the printer list, which replaces _printerRows. A 401 expires the session; any other
+    /// failure marks the connection offline and keeps the rows.
+    /// </summary>
+    private async Task RefreshPrintersAsync()
+    {
+        if (!_authenticated || _busy) return;
+        SetBusy(true, "Refreshing printers...");
+        try
+        {
+            await _api.HeartbeatAsync(_serverId, _password, _deviceId, Environment.MachineName);
+            string token = await RegisterAndSaveDeviceAsync();
+            var printers = await _api.ListPrintersAsync(token);
+            _deviceToken = token;
+            _printerRows.Clear();
+            foreach (var p in printers) _printerRows.Add(new() { Name = p.Name, ServerName = _serverName, Status = p.Status, IsDefault = p.IsDefault });
+            _online = true;
+            if (_connectionLabel is not null) { _connectionLabel.Text = "Connected"; _connectionLabel.Foreground = GreenBrush; }
+            await RenderPrintersAsync();
+            SetStatus("Ready");
+        }
+        catch (ApiError ex) when (ex.StatusCode == 401) { ExpireSession(); }
+        catch (Exception ex)
+        {
+            _online = false;
+            if (_connectionLabel is not null) { _connectionLabel.Text = "Disconnected"; _connectionLabel.Foreground = RedBrush; }
+            SetStatus(ex.Message);
+        }
+        finally { SetBusy(false); }
     }
 
     /// <summary>

@@ -113,7 +113,7 @@ internal sealed class WindowsPrinterManager
             "$ErrorActionPreference = 'Stop'\r\n" +
             "$ErrorView = 'NormalView'\r\n" +
             "try {" + Environment.NewLine +
-            script +
+            script + "\r\n" +
             "  Write-Output '__SELDELIN_OK__'\r\n" +
             "} catch {\r\n" +
             "  $message = $_.Exception.Message\r\n" +
@@ -262,7 +262,7 @@ internal sealed class WindowsPrinterManager
         return
             "$ErrorActionPreference = 'Stop'\r\n" +
             "try {" + Environment.NewLine +
-            script +
+            script + "\r\n" +
             $"  [IO.File]::WriteAllText({quotedResultPath}, 'OK')\r\n" +
             "} catch {\r\n" +
             "  $failure = $_\r\n" +
@@ -428,3 +428,8 @@ internal sealed class WindowsPrinterManager
             throw new InvalidOperationException(error);
     }
 }
+
+/// <summary>
+/// Thrown when the cloud's answer cannot be turned into a Windows printer, so nothing is installed.
+/// </summary>
+internal sealed class PrinterIntegrationUnavailable(string message) : Exception(message);
