@@ -476,8 +476,8 @@ public partial class MainWindow : Window
     private async Task InstallPrinterAsync(string printerName)
     {
         if (_busy) return;
-        // An empty token means no successful connect, since only ConnectAsync and sign-out change
-        // it.
+        // An empty token means no successful connect, since only ConnectAsync and
+        // RefreshPrintersAsync set it, and sign-out or session expiry empties it.
         if (_deviceToken.Length == 0)
         {
             MessageBox.Show("Reconnect to SeldeLin Cloud before setting a printer.", "Printer setup failed", MessageBoxButton.OK, MessageBoxImage.Error);

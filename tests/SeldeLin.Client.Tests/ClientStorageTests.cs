@@ -19,6 +19,13 @@ public sealed class ClientStorageTests
     }
 
     [Fact]
+    public void AutostartChoiceSurvivesARestart()
+    {
+        new ClientStorage().SaveSettings(new ClientSettings { Autostart = false, HasAutostart = true });
+        Assert.False(new ClientStorage().LoadSettings().Autostart);
+    }
+
+    [Fact]
     public void DeviceIdIsKeptPerServer()
     {
         var storage = new ClientStorage();
