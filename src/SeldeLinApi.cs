@@ -67,19 +67,17 @@ internal sealed class SeldeLinApi(string baseUrl) : IDisposable
         using (response)
         {
             int status = (int)response.StatusCode;
+            string answered = $"SeldeLin Cloud answered {status} {response.ReasonPhrase}.";
             try
             {
                 // A body-less success, such as 204, reads as JSON null.
                 var reply = JsonSerializer.Deserialize<JsonElement>(text.Length == 0 ? "null" : text, Json);
-                if (!response.IsSuccessStatusCode)
-                    throw new ApiError(status, reply.StringProperty("error", $"SeldeLin Cloud answered {status} {response.ReasonPhrase}."));
+                if (!response.IsSuccessStatusCode) throw new ApiError(status, reply.StringProperty("error", answered));
                 return reply.Deserialize<T>(Json)!;
             }
             catch (JsonException ex)
             {
-                throw new ApiError(status, response.IsSuccessStatusCode
-                    ? $"SeldeLin Cloud sent a reply that could not be read: {ex.Message}"
-                    : $"SeldeLin Cloud answered {status} {response.ReasonPhrase}.");
+                throw new ApiError(status, response.IsSuccessStatusCode ? $"SeldeLin Cloud sent a reply that could not be read: {ex.Message}" : answered);
             }
         }
     }
