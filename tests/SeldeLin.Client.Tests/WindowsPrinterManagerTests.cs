@@ -54,4 +54,14 @@ public sealed class WindowsPrinterManagerTests : IClassFixture<CloudStandIn>
         var error = Assert.Throws<InvalidOperationException>(() => _printers.Install(ValidIppUri, "Front Desk"));
         Assert.Equal("A Windows printer with this name already exists.", error.Message);
     }
+
+    [Fact]
+    public void ElevatedScriptWritesOkAfterTheWholeScript()
+    {
+        string resultPath = Path.GetTempFileName();
+        string script = WindowsPrinterManager.BuildElevatedScript("Get-Printer | Out-Null", resultPath);
+        using var process = System.Diagnostics.Process.Start("powershell.exe", "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(script)));
+        process.WaitForExit();
+        Assert.Equal("OK", File.ReadAllText(resultPath));
+    }
 }
