@@ -118,12 +118,8 @@ public partial class MainWindow : Window
         // Throws FileNotFoundException if the icon file is absent, so the window cannot be created
         // without it.
         Icon = LoadHighResolutionIconFrame();
-        try
-        {
-            _settings = _storage.LoadSettings();
-            _mappings = _storage.LoadPrinterMappings();
-        }
-        catch (InvalidOperationException) { throw; }
+        _settings = _storage.LoadSettings();
+        _mappings = _storage.LoadPrinterMappings();
         // Timers start before the window is shown; each tick checks state itself, so early ticks
         // do nothing harmful.
         _refreshTimer.Tick += async (_, _) => await PeriodicRefreshAsync();
@@ -193,7 +189,7 @@ public partial class MainWindow : Window
             Effect = new System.Windows.Media.Effects.DropShadowEffect { Color = Color.FromRgb(180, 190, 184), BlurRadius = 18, ShadowDepth = 3, Opacity = 0.25 },
             Child = form
         };
-        form.Children.Add(CreateBrandHeader(32, 24, new SolidColorBrush(Color.FromRgb(22, 128, 60)), new Thickness(0, 0, 0, 6)));
+        form.Children.Add(CreateBrandHeader(32, 24, GreenBrush, new Thickness(0, 0, 0, 6)));
         form.Children.Add(new TextBlock { Text = "Sign in to manage your shared printers", Foreground = new SolidColorBrush(Color.FromRgb(104, 118, 111)), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 20) });
         form.Children.Add(new TextBlock { Text = "Server ID", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 4) });
         _serverEntry = new TextBox { Margin = new Thickness(0, 0, 0, 12), Text = _serverId };
@@ -313,8 +309,8 @@ public partial class MainWindow : Window
         }
         finally
         {
-            // Passing null leaves the last status text in place rather than resetting it.
-            SetBusy(false, null);
+            // Leaves the last status text in place rather than resetting it.
+            SetBusy(false);
             if (_loginButton is not null)
             {
                 _loginButton.IsEnabled = true;
