@@ -57,7 +57,7 @@ internal sealed class WindowsPrinterManager
             !IppPathPattern.IsMatch(parsed.AbsolutePath) || !string.IsNullOrEmpty(parsed.Query) ||
             !string.IsNullOrEmpty(parsed.Fragment))
             throw new PrinterIntegrationUnavailable("SeldeLin Cloud returned an invalid secure IPP URI.");
-        // The limit of 180 plus the 12-character +SeldeLin suffix gives 192, which stays within
+        // The limit of 180 plus the 9-character +SeldeLin suffix gives 189, which stays within
         // the 220 that Remove accepts.
         ValidatePrinterName(printerName, 180, "The shared printer name is not valid for Windows.");
         var windowsName = printerName + "+SeldeLin";
